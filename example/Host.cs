@@ -50,7 +50,7 @@ public static class Host
         managers.AddComponent<GameNetworkManager>().localPlayerController = Player = Make(new GameObject("Player")).AddComponent<PlayerControllerB>();
         Player.transform.position = new Vector3(0f, -100f, 0f);
         Player.gameObject.AddComponent<AudioSource>();
-        Make(new Item { itemName = "Shotgun", grabSFX = AudioClip.Create("ShotgunGrab", 4410, 1, 22050, false), pocketSFX = AudioClip.Create("ShotgunPocket", 4410, 1, 22050, false) });
+        Make(new Item { itemName = "Shotgun", grabSFX = Make(AudioClip.Create("ShotgunGrab", 4410, 1, 22050, false)), pocketSFX = Make(AudioClip.Create("ShotgunPocket", 4410, 1, 22050, false)) });
 
         var monsters = new (string Name, Vector3 At, int HP)[]
         {
@@ -159,7 +159,7 @@ public static class Host
         for (int n = (int)Math.Round(seconds * 50f); n > 0; n--)
         {
             double wait = _lastFrame + 0.02 - Clock.Elapsed.TotalSeconds;
-            if (wait > 0) Thread.Sleep(TimeSpan.FromSeconds(wait));
+            if (wait > 0) Thread.Sleep((int)Math.Ceiling(wait * 1000));
             _lastFrame = Clock.Elapsed.TotalSeconds;
             Time.deltaTime = 0.02f;
             Time.time += 0.02f;

@@ -49,7 +49,7 @@ public abstract class PluginTest : IDisposable
         _restore.Add(() => entry.Value = old);
     }
 
-    public void Dispose() { _restore.ForEach(r => r()); }
+    public void Dispose() { for (int i = _restore.Count - 1; i >= 0; i--) _restore[i](); }
 
     sealed class Tee : TextWriter
     {
