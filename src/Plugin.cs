@@ -958,7 +958,7 @@ namespace BoltActionCrits
                 }
                 else if (__exception == null && __result && _tickCrit && LogCrits.Value)
                     Log.LogInfo(string.Format("CRIT! Flame tick -> {0}", FlameDamageProp.GetValue(null)));
-                else if (b != null && __result && LogCrits.Value && FlameRampLog.Value)
+                else if (b != null && __result && FlameRampLog.Value)
                     Log.LogInfo(string.Format("Burn tick #{0}: {1} damage", b.N, _tickPlanned));
             }
             catch { }
