@@ -61,8 +61,11 @@ public static class Host
         foreach (var m in monsters)
             foreach (float d in new[] { 5f, 15f, 25f })
                 foreach (Vector3 dir in new[] { new Vector3(1f, 0f, 0f), new Vector3(-1f, 0f, 0f), new Vector3(0f, 0f, 1f), new Vector3(0f, 0f, -1f) })
-                    Make(new GameObject("AINode")).transform.position = m.At + dir * d;
-        nodes.AddRange(Scene.OfType<GameObject>().Where(g => g.name == "AINode"));
+                {
+                    GameObject node = Make(new GameObject("AINode"));
+                    node.transform.position = m.At + dir * d;
+                    nodes.Add(node);
+                }
         foreach (var m in monsters)
         {
             GameObject go = Make(new GameObject(m.Name));
