@@ -66,6 +66,7 @@ public static class Host
                     node.transform.position = m.At + dir * d;
                     nodes.Add(node);
                 }
+        GameObject[] allNodes = nodes.ToArray();
         foreach (var m in monsters)
         {
             GameObject go = Make(new GameObject(m.Name));
@@ -75,7 +76,7 @@ public static class Host
             ai.enemyType = Make(new EnemyType { enemyName = m.Name });
             ai.enemyHP = m.HP;
             ai.destination = m.At;
-            ai.allAINodes = nodes.ToArray();
+            ai.allAINodes = allNodes;
             RoundManager.Instance.SpawnedEnemies.Add(ai);
         }
         Aimed = RoundManager.Instance.SpawnedEnemies.OrderBy(ai => (ai.transform.position - Player.transform.position).sqrMagnitude).First();
