@@ -1168,9 +1168,9 @@ namespace BoltActionCrits
         public static float FlameRange()
         {
             // This is null before Awake binds the config, and then the plain 8 m is used. The
-            // multiplier is held to 0.5–4, so 1.5 gives 12 m and anything under 0.5 gives 4 m.
+            // multiplier is held to 0.25–4, so 1.5 gives 12 m and anything under 0.25 gives 2 m.
             float m = FlameRangeMult == null ? 1f : FlameRangeMult.Value;
-            if (m < 0.5f) m = 0.5f;
+            if (m < 0.25f) m = 0.25f;
             if (m > 4f) m = 4f;
             return 8f * m;
         }

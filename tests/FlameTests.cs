@@ -156,6 +156,12 @@ public class FlameTests : PluginTest
         Flamethrower();
         Host.Flame(0.1f);
         Assert.Equal(new[] { 28, 49 }, new[] { crawler.enemyHP, jester.enemyHP });
+        // 0.3 gives 2.4 m, as long as the orange flame, which falls short of 3 m.
+        Set("Flame Thrower", "Range Multiplier", 0.3f);
+        crawler.transform.position = crawler.destination = new Vector3(0f, -100f, 3f);
+        Flamethrower();
+        Host.Flame(0.1f);
+        Assert.Equal(28, crawler.enemyHP);
     }
 
     [Fact]
