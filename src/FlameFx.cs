@@ -274,9 +274,9 @@ namespace BoltActionCrits
                 HDMaterial.ValidateMaterial(mat);
             }
             mat.name = "Pelmetix_OrangeFlame_" + name + "_Mat";
-            // HideAndDontSave materials are not saved and are not freed when unused assets are
-            // unloaded.
-            mat.hideFlags = HideFlags.HideAndDontSave;
+            // The material is hidden and not saved, but is freed when unused assets are unloaded
+            // once the weapon that uses it is gone.
+            mat.hideFlags = HideFlags.HideAndDontSave & ~HideFlags.DontUnloadUnusedAsset;
             string[] colorProps = new string[] { "_UnlitColor", "_BaseColor", "_Color", "_TintColor" };
             foreach (string colorProp in colorProps)
             {
