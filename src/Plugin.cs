@@ -287,7 +287,7 @@ namespace BoltActionCrits
                 bool seen = SeenClips.Add(id);
                 Type t = clip.GetType();
                 PropertyInfo stateP = t.GetProperty("loadState");
-                string state = stateP == null ? null : (stateP.GetValue(clip, null) == null ? null : stateP.GetValue(clip, null).ToString());
+                string state = stateP?.GetValue(clip, null)?.ToString();
                 string desc = (seen && AudioDiagnostics.Value) ? Describe(clip) : null;
                 bool forced = false;
                 object forceResult = null;
@@ -300,7 +300,7 @@ namespace BoltActionCrits
                     forced = true;
                 }
                 if (desc != null)
-                    Log.LogInfo("[Audio] " + owner + " clip " + desc + (forced ? " -> LoadAudioData=" + forceResult + ", now " + (t.GetProperty("loadState") == null ? null : t.GetProperty("loadState").GetValue(clip, null)) : ""));
+                    Log.LogInfo("[Audio] " + owner + " clip " + desc + (forced ? " -> LoadAudioData=" + forceResult + ", now " + stateP?.GetValue(clip, null) : ""));
             }
             catch (Exception e) { Log.LogWarning("[Audio] check failed: " + e.Message); }
         }
@@ -317,7 +317,7 @@ namespace BoltActionCrits
         static void EnsureWeaponClips(object weapon)
         {
             if (weapon == null) return;
-            string name = (weapon.GetType().GetProperty("name") == null ? null : weapon.GetType().GetProperty("name").GetValue(weapon, null)?.ToString()) ?? "weapon";
+            string name = weapon.GetType().GetProperty("name")?.GetValue(weapon, null)?.ToString() ?? "weapon";
             foreach (var f in ClipFields)
             {
                 FieldInfo fi = weapon.GetType().GetField(f, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
@@ -356,7 +356,7 @@ namespace BoltActionCrits
             int id = RuntimeHelpers.GetHashCode(weapon);
             // Marked before the try, so each weapon gets one attempt even if its repair throws.
             if (!RepairedWeapons.Add(id)) return;
-            string name = (weapon.GetType().GetProperty("name") == null ? null : weapon.GetType().GetProperty("name").GetValue(weapon, null)?.ToString()) ?? "weapon";
+            string name = weapon.GetType().GetProperty("name")?.GetValue(weapon, null)?.ToString() ?? "weapon";
             try
             {
                 FieldInfo cfgF = weapon.GetType().GetField("ConfigId", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
@@ -411,7 +411,7 @@ namespace BoltActionCrits
             try
             {
                 if (!AudioDiagnostics.Value || ShotAudioField == null) return;
-                string name = (__instance.GetType().GetProperty("name") == null ? null : __instance.GetType().GetProperty("name").GetValue(__instance, null)?.ToString()) ?? "weapon";
+                string name = __instance.GetType().GetProperty("name")?.GetValue(__instance, null)?.ToString() ?? "weapon";
                 // Logged once per weapon name, so several instances sharing a name log only once.
                 if (!SeenSources.Add(name)) return;
                 object src = ShotAudioField.GetValue(__instance);
@@ -419,7 +419,7 @@ namespace BoltActionCrits
                 Type t = src.GetType();
                 Func<string, object> P = n => { try { var p = t.GetProperty(n); return p == null ? null : p.GetValue(src, null); } catch { return "?"; } };
                 object group = P("outputAudioMixerGroup");
-                string mixer = group == null ? "<none>" : group.GetType().GetProperty("name") == null ? null : group.GetType().GetProperty("name").GetValue(group, null)?.ToString();
+                string mixer = group == null ? "<none>" : group.GetType().GetProperty("name")?.GetValue(group, null)?.ToString();
                 Log.LogInfo("[Audio] " + name + " shot source: enabled=" + P("enabled") +
                     " active=" + P("isActiveAndEnabled") + " mute=" + P("mute") + " volume=" + P("volume") +
                     " spatial=" + P("spatialBlend") + " maxDist=" + P("maxDistance") + " bus=" + mixer);
@@ -433,7 +433,7 @@ namespace BoltActionCrits
             try { if (Enabled.Value && FixGunAudio.Value && __instance != null) RepairFromPrefab(__instance); }
             catch { }
             // Kept in its own try, so a failed repair does not stop the clip from being loaded.
-            try { if (Enabled.Value) EnsureLoaded(clip, ((__instance == null ? null : __instance.GetType().GetProperty("name") == null ? null : __instance.GetType().GetProperty("name").GetValue(__instance, null)?.ToString()) ?? "weapon") + ".local"); }
+            try { if (Enabled.Value) EnsureLoaded(clip, (__instance?.GetType().GetProperty("name")?.GetValue(__instance, null)?.ToString() ?? "weapon") + ".local"); }
             catch { }
         }
 
@@ -448,8 +448,8 @@ namespace BoltActionCrits
                 Type hud = AccessTools.TypeByName("HUDManager");
                 // Looks for an Instance property first, then a static field of the same name.
                 object inst = hud == null ? null :
-                    (hud.GetProperty("Instance", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic) == null ? null : hud.GetProperty("Instance", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).GetValue(null, null))
-                    ?? (hud == null ? null : hud.GetField("Instance", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic) == null ? null : hud.GetField("Instance", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).GetValue(null));
+                    hud.GetProperty("Instance", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(null, null)
+                    ?? hud.GetField("Instance", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(null);
                 if (inst == null) return;
                 MethodInfo m = null;
                 foreach (var mi in hud.GetMethods(BindingFlags.Public | BindingFlags.Instance))
@@ -471,10 +471,9 @@ namespace BoltActionCrits
         {
             Type gnm = AccessTools.TypeByName("GameNetworkManager");
             object gnmInst = gnm == null ? null :
-                (gnm.GetProperty("Instance", BindingFlags.Static | BindingFlags.Public) == null ? null : gnm.GetProperty("Instance", BindingFlags.Static | BindingFlags.Public).GetValue(null, null))
-                ?? (gnm == null ? null : gnm.GetField("Instance", BindingFlags.Static | BindingFlags.Public) == null ? null : gnm.GetField("Instance", BindingFlags.Static | BindingFlags.Public).GetValue(null));
-            return gnmInst == null ? null :
-                (gnmInst.GetType().GetField("localPlayerController") == null ? null : gnmInst.GetType().GetField("localPlayerController").GetValue(gnmInst));
+                gnm.GetProperty("Instance", BindingFlags.Static | BindingFlags.Public)?.GetValue(null, null)
+                ?? gnm.GetField("Instance", BindingFlags.Static | BindingFlags.Public)?.GetValue(null);
+            return gnmInst?.GetType().GetField("localPlayerController")?.GetValue(gnmInst);
         }
 
         static string WeaponIdOf(object weapon)
@@ -498,7 +497,7 @@ namespace BoltActionCrits
                 bool crit = false;
                 string kind = null;
                 if (byId == -9410) return; // burning tick -- handled by the flame crit popup
-                object held = player.GetType().GetField("currentlyHeldObjectServer") == null ? null : player.GetType().GetField("currentlyHeldObjectServer").GetValue(player);
+                object held = player.GetType().GetField("currentlyHeldObjectServer")?.GetValue(player);
                 string id = WeaponIdOf(held);
                 if (string.Equals(id, RifleId, StringComparison.OrdinalIgnoreCase))
                 {
@@ -513,8 +512,8 @@ namespace BoltActionCrits
                 else if (string.Equals(id, "revolver", StringComparison.OrdinalIgnoreCase))
                 {
                     int avg = 2;
-                    try { var cfg = held.GetType().GetProperty("Config", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance) == null ? null : held.GetType().GetProperty("Config", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).GetValue(held, null);
-                        var fv = cfg == null ? null : cfg.GetType().GetField("EnemyDamageClose") == null ? null : cfg.GetType().GetField("EnemyDamageClose").GetValue(cfg);
+                    try { var cfg = held.GetType().GetProperty("Config", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance)?.GetValue(held, null);
+                        var fv = cfg?.GetType().GetField("EnemyDamageClose")?.GetValue(cfg);
                         avg = fv is int ? (int)fv : 2; } catch { }
                     // The revolver base comes from its EnemyDamageClose config field, or 2 if that
                     // cannot be read. At 2 with multiplier 2, the threshold is max(3, 4) = 4.
