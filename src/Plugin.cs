@@ -999,7 +999,6 @@ namespace BoltActionCrits
         /// </summary>
         class LoopState { public object B; public object Clip; public float Start; public float End; public float Fade; public bool Fading; public double FadeStart; public float PrevT; }
         static readonly Dictionary<int, LoopState> Loops = new Dictionary<int, LoopState>();
-        static readonly BindingFlags PubInst = BindingFlags.Public | BindingFlags.Instance;
 
         /// <summary>
         /// Throws instead of returning null, so a missing member in loop smoothing reaches LoopWarn
@@ -1292,7 +1291,7 @@ namespace BoltActionCrits
                     " sub=" + (ModOn(ps, "subEmitters") ? "on" : "off") +
                     " trails=" + (ModOn(ps, "trails") ? "on" : "off");
                 object r0 = null;
-                try { var gc = ps.GetType().GetMethod("GetComponent", Type.EmptyTypes); var rt = AccessTools.TypeByName("UnityEngine.ParticleSystemRenderer"); if (rt != null) { var gc2 = ps.GetType().GetMethod("GetComponent", new[] { typeof(Type) }); r0 = gc2 == null ? null : gc2.Invoke(ps, new object[] { rt }); } } catch { }
+                try { var rt = AccessTools.TypeByName("UnityEngine.ParticleSystemRenderer"); if (rt != null) { var gc = ps.GetType().GetMethod("GetComponent", new[] { typeof(Type) }); r0 = gc == null ? null : gc.Invoke(ps, new object[] { rt }); } } catch { }
                 if (r0 != null) s += " render=" + GetP(r0, "renderMode") + " lenScale=" + GetP(r0, "lengthScale") + " velScale=" + GetP(r0, "velocityScale");
                 Log.LogInfo(s);
             }
@@ -1340,7 +1339,7 @@ namespace BoltActionCrits
                     if (Math.Abs(m - 1f) < 0.001f) continue;
                     var psUnity = ps as ParticleSystem;
                     // The orange flame and the systems FlameFx hides are left at their own speed.
-                    if (psUnity != null && (FlameFx.IsHiddenVanilla(psUnity) || psUnity.name.StartsWith("Pelmetix_OrangeFlame"))) continue;
+                    if (psUnity != null && (FlameFx.IsHiddenVanilla(psUnity) || psUnity.name.StartsWith(FlameFx.HolderName))) continue;
                     int id = RuntimeHelpers.GetHashCode(ps);
                     // Each system is scaled once. A second call for the same system would
                     // otherwise compound 1.5 into 2.25.
