@@ -457,22 +457,22 @@ namespace BoltActionCrits
             Type fx = armory.GetType("Y4NGZUpgrades.Weapons.WeaponSoundRegistry");
             Type am = armory.GetType("Y4NGZUpgrades.Weapons.AmmoPickupRegistry");
 
-            MethodInfo a = fx != null ? AccessTools.Method(fx, "ApplyFoley") : null;
-            MethodInfo b = am != null ? AccessTools.Method(am, "ApplySoundsToRegisteredItems") : null;
+            MethodInfo applyFoley = fx != null ? AccessTools.Method(fx, "ApplyFoley") : null;
+            MethodInfo applyAmmo = am != null ? AccessTools.Method(am, "ApplySoundsToRegisteredItems") : null;
             // AmmoPostfix reads this static field, so the ammo hook is only added when the field
             // is found.
             _ammoItems = am != null ? AccessTools.Field(am, "Items") : null;
 
             int n = 0;
-            if (a != null)
+            if (applyFoley != null)
             {
-                harmony.Patch(a, postfix: new HarmonyMethod(
+                harmony.Patch(applyFoley, postfix: new HarmonyMethod(
                     typeof(SwapSounds).GetMethod("WeaponPostfix", BindingFlags.Static | BindingFlags.NonPublic)));
                 n++;
             }
-            if (b != null && _ammoItems != null)
+            if (applyAmmo != null && _ammoItems != null)
             {
-                harmony.Patch(b, postfix: new HarmonyMethod(
+                harmony.Patch(applyAmmo, postfix: new HarmonyMethod(
                     typeof(SwapSounds).GetMethod("AmmoPostfix", BindingFlags.Static | BindingFlags.NonPublic)));
                 n++;
             }

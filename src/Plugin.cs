@@ -242,14 +242,14 @@ namespace BoltActionCrits
                         hooked++;
                     }
                     // Stop the visible stream where the damage ends.
-                    var applyM = flameType.GetMethod("CacheStreamParticles", BindingFlags.Static | BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
-                    if (applyM != null)
-                        harmony.Patch(applyM,
+                    var cacheParticlesM = flameType.GetMethod("CacheStreamParticles", BindingFlags.Static | BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+                    if (cacheParticlesM != null)
+                        harmony.Patch(cacheParticlesM,
                             prefix: new HarmonyMethod(typeof(Plugin).GetMethod("ParticlesPrefix", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)),
                             postfix: new HarmonyMethod(typeof(Plugin).GetMethod("ParticlesPostfix", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)));
                     Log.LogInfo(string.Format("Flame range x{0} active ({1}/4 hooks, visuals {2}).",
                         FlameRangeMult.Value, hooked,
-                        applyM != null ? "on" : "off"));
+                        cacheParticlesM != null ? "on" : "off"));
                 }
             }
             catch (Exception e) { Log.LogError("Setup failed; game continues without this mod: " + e); }
